@@ -792,7 +792,6 @@ namespace ControlDataGrid
                     nstimg.DrawLine(Setting.PenLine, x-1-hpos, rect.Y, x-1-hpos, rect.Y + rect.Height);
                 }
                 nstimg.DrawLine(Setting.PenLineColumn, 0, rect.Y + rect.Height, (int)ActualWidth, rect.Y + rect.Height);
-                ColumnsX[Columns.Count] = x;
                 rect.Y += HeightItem;
                 if (Rows.Count == 0)
                 {
@@ -919,7 +918,7 @@ namespace ControlDataGrid
                     if (nonind < 0) return;
                     if (row[i].BackSolidBrush != null)
                     {
-                        gr.FillRectangle(row[i].BackSolidBrush, new Rectangle(ColumnsX[i], rect.Y, ColumnsX[nonind] - ColumnsX[i], rect.Height));
+                        gr.FillRectangle(row[i].BackSolidBrush, new Rectangle(ColumnsX[i] - hpos, rect.Y, ColumnsX[nonind] - ColumnsX[i], rect.Height));
                     }
 
                     // Index columns show a 1-based position in the displayed list instead of the

@@ -1,3 +1,5 @@
+using static ControlDataGrid.ControlDataGrid;
+
 namespace ControlDataGrid
 {
     /// <summary>
