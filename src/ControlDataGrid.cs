@@ -606,20 +606,23 @@ namespace ControlDataGrid
         }
 
         /// <summary>
-        /// When columns are added, rows shorter than the column count are padded with empty-string
-        /// cells, so row[i] lookups during drawing and filtering find a cell.
+        /// When columns are added, rows of Rows and RowsOriginal shorter than the column count are
+        /// padded with empty-string cells, so row[i] lookups during drawing and filtering find a cell.
         /// </summary>
         private void ColumnsCollectionChanged(object sender, EventArgs e)
         {
-            for (int i = 0; i < RowCount; i++)
+            foreach (DataRowCollection rows in new[] { Rows, RowsOriginal })
             {
-                if (Rows[i].Cells.Length < ColumnCount)
+                for (int i = 0; i < rows.Count; i++)
                 {
-                    DataCell[] AddCell = Rows[i].Cells;
-                    Array.Resize(ref AddCell, ColumnCount);
-                    Rows[i].Cells = AddCell;
-                    for (int j = 0; j < Rows[i].Cells.Length; j++)
-                        if (Rows[i].Cells[j] == null) Rows[i].Cells[j] = new DataCell() { RowIndex = i, ColumnIndex = j, Value = "" };
+                    if (rows[i].Cells.Length < ColumnCount)
+                    {
+                        DataCell[] AddCell = rows[i].Cells;
+                        Array.Resize(ref AddCell, ColumnCount);
+                        rows[i].Cells = AddCell;
+                        for (int j = 0; j < rows[i].Cells.Length; j++)
+                            if (rows[i].Cells[j] == null) rows[i].Cells[j] = new DataCell() { RowIndex = i, ColumnIndex = j, Value = "" };
+                    }
                 }
             }
         }
@@ -862,10 +865,10 @@ namespace ControlDataGrid
                 substrac += 5;
                 Columns[fitcol].Width -= substrac;
                 // Shifts this column's right edge and all following edges so ColumnsX stays
-                // consistent with the reduced Width.
+                // consistent with the reduced Width. Hidden columns keep their 0 entry.
                 for (int i = fitcol; i < ColumnCount; i++)
                 {
-                    ColumnsX[i + 1] -= substrac;
+                    if (ColumnsX[i + 1] != 0) ColumnsX[i + 1] -= substrac;
                 }
             }
             catch
@@ -934,6 +937,8 @@ namespace ControlDataGrid
                         gr.DrawString(value, font, pen, x + 2 - hpos, y);
                     }
                     gr.DrawLine(Setting.PenLineRow, ColumnsX[nonind]-1-hpos, rect.Y, ColumnsX[nonind]-1-hpos, rect.Y + rect.Height);
+                    // The underlined font was made for this cell alone.
+                    if (Columns[i].Type == DataColumnType.DataColumnLink || Columns[i].Type == DataColumnType.DataColumnDarkLink) font.Dispose();
                 }
                 gr.DrawLine(Setting.PenLineRow, rect.X, rect.Y + rect.Height-1, rect.X+rect.Width-1, rect.Y + rect.Height - 1);
                 // Selected rows get a dotted outline, not a background fill.
@@ -942,6 +947,7 @@ namespace ControlDataGrid
                     Pen penx = new Pen(Color.FromArgb(65, 177, 255));//UI1 Color
                     penx.DashStyle = DashStyle.Dot;
                     gr.DrawRectangle(penx, rect.X, rect.Y, rect.Width - 1, rect.Height - 1);
+                    penx.Dispose();
                 }
             }
             catch { }
@@ -1259,11 +1265,11 @@ namespace ControlDataGrid
         private void ControlDataGrid_MouseUp(object sender, MouseButtonEventArgs e)
         {
             if (!InitializedSuccess) return;
+            ResizeColumnIndex = -1;
             // The mouse-up that follows a double-click is swallowed, so a double-click does not
             // also raise a click.
             if (IsMouseDoubleClick) { IsMouseDoubleClick = false; return; }
             System.Drawing.Point pos = e.GetPosition(this).ToPoint();
-            ResizeColumnIndex = -1;
             int rowind = GetIndexRow(pos);
             int colind = GetIndexColumn(pos);
             if (rowind == -2 || colind < 0) return;
@@ -1355,12 +1361,13 @@ namespace ControlDataGrid
         /// </summary>
         public void ScrollBottom(bool onlyupdate = false)
         {
+            ReCalculateWidth = true;
+            UpdateData();
             if (!onlyupdate)
             {
                 vScrollBar.Value = vScrollBar.Maximum;
+                UpdateOutImage();
             }
-            ReCalculateWidth = true;
-            UpdateData();
         }
     }
 }
