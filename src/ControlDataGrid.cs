@@ -617,9 +617,9 @@ namespace ControlDataGrid
                 {
                     if (rows[i].Cells.Length < ColumnCount)
                     {
-                        DataCell[] AddCell = rows[i].Cells;
-                        Array.Resize(ref AddCell, ColumnCount);
-                        rows[i].Cells = AddCell;
+                        DataCell[] cells = rows[i].Cells;
+                        Array.Resize(ref cells, ColumnCount);
+                        rows[i].Cells = cells;
                         for (int j = 0; j < rows[i].Cells.Length; j++)
                             if (rows[i].Cells[j] == null) rows[i].Cells[j] = new DataCell() { RowIndex = i, ColumnIndex = j, Value = "" };
                     }
@@ -660,18 +660,18 @@ namespace ControlDataGrid
             try
             {
                 foreach (DataRow row in RowsOriginal) {
-                    bool predef = true;
+                    bool passes = true;
                     for (int i = 0; i < ColumnCount; i++)
                     {
                         if (Columns[i].Filter == null) continue;
                         // A row is kept only if every column that has a filter accepts it.
                         if (!Columns[i].Filter.Success(row[i].Value, Columns[i].Type))
                         {
-                            predef = false;
+                            passes = false;
                             break;
                         }
                     }
-                    if (predef) Rows.Add(row);
+                    if (passes) Rows.Add(row);
                 }
             }
             catch { }
@@ -755,21 +755,21 @@ namespace ControlDataGrid
             {
                 OutImage = new Bitmap((int)ActualWidth, (int)ActualHeight);
                 OutImage.SetResolution(96, 96);
-                Graphics nstimg = Graphics.FromImage(OutImage);
-                nstimg.TextRenderingHint = TextRenderingHint.SystemDefault;
-                nstimg.SmoothingMode = SmoothingMode.AntiAlias;
-                nstimg.Clear(Setting.NormalBG);
+                Graphics graphics = Graphics.FromImage(OutImage);
+                graphics.TextRenderingHint = TextRenderingHint.SystemDefault;
+                graphics.SmoothingMode = SmoothingMode.AntiAlias;
+                graphics.Clear(Setting.NormalBG);
                 // One entry per column plus a trailing entry holding the total width. Entries for
                 // hidden columns stay 0, and GetNotHideIndexColumnsX relies on that.
                 ColumnsX = new int[Columns.Count + 1];
                 int x, y=0, width;
 
-                SolidBrush pen;
+                SolidBrush brush;
                 Rectangle rectrow, rect = new Rectangle(0, 0, (int)ActualWidth, HeightItem);
                 string text;
                 int hpos = (hScrollBar != null ? (int)hScrollBar.Value : 0);
-                pen = Setting.BrushColumn;
-                nstimg.FillRectangle(Setting.BrushColumnBG, rect);
+                brush = Setting.BrushColumn;
+                graphics.FillRectangle(Setting.BrushColumnBG, rect);
                 x = 0;
                 y = rect.Y + 4;
 
@@ -778,7 +778,7 @@ namespace ControlDataGrid
                     if (!Columns[i].Visible) continue;
                     // Width is recomputed on every redraw. When ReCalculateWidth is false and
                     // Width is nonzero, the stored value is kept.
-                    Columns[i].Width = CalculateWidth(i, nstimg);
+                    Columns[i].Width = CalculateWidth(i, graphics);
                     if (Columns[i].Width < 10) Columns[i].Width = 10;
                     ColumnsX[i] = x;
                     x += Columns[i].Width;
@@ -789,22 +789,22 @@ namespace ControlDataGrid
                 {
                     if (!Columns[i].Visible) continue;
                     x = ColumnsX[i];
-                    width = CalculateCoord(nstimg, Columns[i].Font, Columns[i]);
+                    width = CalculateCoord(graphics, Columns[i].Font, Columns[i]);
                     text = Columns[i].HeaderText;
-                    nstimg.DrawString(text, Columns[i].Font, pen, x + width - hpos, y);
-                    nstimg.DrawLine(Setting.PenLine, x-1-hpos, rect.Y, x-1-hpos, rect.Y + rect.Height);
+                    graphics.DrawString(text, Columns[i].Font, brush, x + width - hpos, y);
+                    graphics.DrawLine(Setting.PenLine, x-1-hpos, rect.Y, x-1-hpos, rect.Y + rect.Height);
                 }
-                nstimg.DrawLine(Setting.PenLineColumn, 0, rect.Y + rect.Height, (int)ActualWidth, rect.Y + rect.Height);
+                graphics.DrawLine(Setting.PenLineColumn, 0, rect.Y + rect.Height, (int)ActualWidth, rect.Y + rect.Height);
                 rect.Y += HeightItem;
                 if (Rows.Count == 0)
                 {
                     string status = EmptyStatus;
                     if (status.Length > 0)
                     {
-                        SizeF ssize = nstimg.MeasureString(status, _defaultFont);
+                        SizeF ssize = graphics.MeasureString(status, _defaultFont);
                         x = (int)(ActualWidth / 2 - (int)ssize.Width / 2);
                         y = (int)(ActualHeight / 2 - (int)ssize.Height / 2);
-                        nstimg.DrawString(status, _defaultFont, Brushes.Gray, x, y);
+                        graphics.DrawString(status, _defaultFont, Brushes.Gray, x, y);
                     }
                 }
                 else
@@ -814,12 +814,12 @@ namespace ControlDataGrid
                         if (!(j < Rows.Count)) { break; }
                         DataRow row = Rows[j];
                         rectrow = rect;
-                        DrawRow(nstimg, row, rectrow, j);
+                        DrawRow(graphics, row, rectrow, j);
                         rect.Y += HeightItem;
                         if (rect.Y >= ActualHeight) { break; }
                     }
                 }
-                nstimg.Dispose();
+                graphics.Dispose();
                 // Counts drawn bands, including the header. The mouse wheel step depends on this
                 // count.
                 CountRowsScreen = rect.Y / HeightItem;
@@ -861,14 +861,14 @@ namespace ControlDataGrid
                 if (Columns[fitcol].ResizeWidth > 0 || Columns[fitcol].FreezeWidth > 0) return;
                 double lastx = ColumnsX.Last();
                 if (lastx < this.ActualWidth) return;
-                int substrac = (int)(lastx - this.ActualWidth);
-                substrac += 5;
-                Columns[fitcol].Width -= substrac;
+                int excess = (int)(lastx - this.ActualWidth);
+                excess += 5;
+                Columns[fitcol].Width -= excess;
                 // Shifts this column's right edge and all following edges so ColumnsX stays
                 // consistent with the reduced Width. Hidden columns keep their 0 entry.
                 for (int i = fitcol; i < ColumnCount; i++)
                 {
-                    if (ColumnsX[i + 1] != 0) ColumnsX[i + 1] -= substrac;
+                    if (ColumnsX[i + 1] != 0) ColumnsX[i + 1] -= excess;
                 }
             }
             catch
@@ -887,10 +887,10 @@ namespace ControlDataGrid
                 int hpos = (hScrollBar != null ? (int)hScrollBar.Value : 0);
                 int x, y;
                 Font font;
-                SolidBrush pen;
-                SolidBrush bgpen = Setting.BrushNormalBG;
-                if (row.BackSolidBrush != null) bgpen = row.BackSolidBrush;
-                gr.FillRectangle(bgpen, rect);
+                SolidBrush brush;
+                SolidBrush backBrush = Setting.BrushNormalBG;
+                if (row.BackSolidBrush != null) backBrush = row.BackSolidBrush;
+                gr.FillRectangle(backBrush, rect);
                 y = rect.Y + 4;
                 for (int i = 0; i < Columns.Count; i++)
                 {
@@ -898,45 +898,45 @@ namespace ControlDataGrid
                     font = DefaultFont;
                     if (row.Font != null) font = row.Font;
                     if (row[i].Font != null) font = row[i].Font;
-                    pen = Setting.BrushNormal;
-                    if (row.ForeColorBrush!=null) pen = row.ForeColorBrush;
-                    if (row[i].ForeColorBrush != null) pen = row[i].ForeColorBrush;
+                    brush = Setting.BrushNormal;
+                    if (row.ForeColorBrush!=null) brush = row.ForeColorBrush;
+                    if (row[i].ForeColorBrush != null) brush = row[i].ForeColorBrush;
                     if (Columns[i].Type == DataColumnType.DataColumnLink)
                     {
                         // Underlines link columns. DarkLink keeps the row or cell colour, while
                         // Link forces BrushLink.
                         font = new Font(font, System.Drawing.FontStyle.Underline);
-                        pen = Setting.BrushLink;
+                        brush = Setting.BrushLink;
                     }
                     else if (Columns[i].Type == DataColumnType.DataColumnDarkLink)
                     {
                         font = new Font(font, System.Drawing.FontStyle.Underline);
                     }
                     // Applied last so a disabled column overrides every other colour choice.
-                    if (!Columns[i].Enabled) pen = Setting.BrushDisable;
+                    if (!Columns[i].Enabled) brush = Setting.BrushDisable;
 
                     x = ColumnsX[i];
-                    int nonind = GetNotHideIndexColumnsX(i, true);
+                    int nextEdge = GetNotHideIndexColumnsX(i, true);
                     // Stops drawing the rest of the row if no column edge lies to the right.
-                    if (nonind < 0) return;
+                    if (nextEdge < 0) return;
                     if (row[i].BackSolidBrush != null)
                     {
-                        gr.FillRectangle(row[i].BackSolidBrush, new Rectangle(ColumnsX[i] - hpos, rect.Y, ColumnsX[nonind] - ColumnsX[i], rect.Height));
+                        gr.FillRectangle(row[i].BackSolidBrush, new Rectangle(ColumnsX[i] - hpos, rect.Y, ColumnsX[nextEdge] - ColumnsX[i], rect.Height));
                     }
 
                     // Index columns show a 1-based position in the displayed list instead of the
                     // cell value.
                     if (Columns[i].Type == DataColumnType.DataColumnIndex && j >= 0)
                     {
-                        gr.DrawString((j + 1).ToString(), font, pen, x + 2 - hpos, y);
+                        gr.DrawString((j + 1).ToString(), font, brush, x + 2 - hpos, y);
                     }
                     else
                     {
                         string value = $"{row[i].Value}";
                         value = GetOneLineText(font, value, Columns[i].Width, gr);
-                        gr.DrawString(value, font, pen, x + 2 - hpos, y);
+                        gr.DrawString(value, font, brush, x + 2 - hpos, y);
                     }
-                    gr.DrawLine(Setting.PenLineRow, ColumnsX[nonind]-1-hpos, rect.Y, ColumnsX[nonind]-1-hpos, rect.Y + rect.Height);
+                    gr.DrawLine(Setting.PenLineRow, ColumnsX[nextEdge]-1-hpos, rect.Y, ColumnsX[nextEdge]-1-hpos, rect.Y + rect.Height);
                     // The underlined font was made for this cell alone.
                     if (Columns[i].Type == DataColumnType.DataColumnLink || Columns[i].Type == DataColumnType.DataColumnDarkLink) font.Dispose();
                 }
@@ -944,44 +944,44 @@ namespace ControlDataGrid
                 // Selected rows get a dotted outline, not a background fill.
                 if (j >= 0 && ListSelectedRows.Contains(j))
                 {
-                    Pen penx = new Pen(Color.FromArgb(65, 177, 255));//UI1 Color
-                    penx.DashStyle = DashStyle.Dot;
-                    gr.DrawRectangle(penx, rect.X, rect.Y, rect.Width - 1, rect.Height - 1);
-                    penx.Dispose();
+                    Pen selectionPen = new Pen(Color.FromArgb(65, 177, 255));//UI1 Color
+                    selectionPen.DashStyle = DashStyle.Dot;
+                    gr.DrawRectangle(selectionPen, rect.X, rect.Y, rect.Width - 1, rect.Height - 1);
+                    selectionPen.Dispose();
                 }
             }
             catch { }
         }
         /// <summary>
         /// Returns the first non-empty line of the text. Characters are added only while the text
-        /// plus the " {...}" marker stays narrower than tempwidth. The marker is appended whenever
+        /// plus the " {...}" marker stays narrower than maxWidth. The marker is appended whenever
         /// the result is shorter than the input, which includes multi-line text that otherwise
         /// fits.
         /// </summary>
-        private string GetOneLineText(Font font, string intext, int tempwidth, Graphics gr = null)
+        private string GetOneLineText(Font font, string intext, int maxWidth, Graphics gr = null)
         {
             if (intext == null) return "";
             if (intext.Length == 0) return intext;
-            string text = "", intext2;
-            int xg;
-            intext2 = intext;
-            var temp = intext2.Split(Environment.NewLine.ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+            string text = "", firstLine;
+            int textWidth;
+            firstLine = intext;
+            var lines = firstLine.Split(Environment.NewLine.ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
             // Text made only of line breaks falls back to the plain split, whose first element is
             // empty.
-            intext2 = (temp.Length > 0 ? temp[0] : intext2.Split(Environment.NewLine.ToCharArray())[0]);
-            for (int i = 0; i < intext2.Length; i++)
+            firstLine = (lines.Length > 0 ? lines[0] : firstLine.Split(Environment.NewLine.ToCharArray())[0]);
+            for (int i = 0; i < firstLine.Length; i++)
             {
                 if (gr == null)
                 {
-                    xg = Extensions.MeasureText(text + intext2[i].ToString() + " {...}", font).Width;
+                    textWidth = Extensions.MeasureText(text + firstLine[i].ToString() + " {...}", font).Width;
                 }
                 else
                 {
-                    xg = (int)(gr.MeasureString(text + intext2[i].ToString() + " {...}", font).Width);
+                    textWidth = (int)(gr.MeasureString(text + firstLine[i].ToString() + " {...}", font).Width);
                 }
-                if (xg < tempwidth)
+                if (textWidth < maxWidth)
                 {
-                    text += intext2[i].ToString();
+                    text += firstLine[i].ToString();
                 }
                 else
                 {
@@ -1055,14 +1055,14 @@ namespace ControlDataGrid
         private int CalculateCoord(Graphics gr, Font font, DataColumn dataColumn)
         {
             if (dataColumn.Alignment == ContentAlignment.MiddleLeft) return 2;
-            SizeF std = gr.MeasureString(dataColumn.HeaderText, font);
+            SizeF headerSize = gr.MeasureString(dataColumn.HeaderText, font);
             if (dataColumn.Alignment == ContentAlignment.MiddleCenter)
             {
-                return (int)(dataColumn.Width / 2 - (int)std.Width / 2);
+                return (int)(dataColumn.Width / 2 - (int)headerSize.Width / 2);
             }
             else if (dataColumn.Alignment == ContentAlignment.MiddleRight)
             {
-                return (int)(dataColumn.Width - 6 - (int)std.Width);
+                return (int)(dataColumn.Width - 6 - (int)headerSize.Width);
             }
             return 2;
         }
@@ -1207,9 +1207,9 @@ namespace ControlDataGrid
                 for (int i = 0; i < Columns.Count; i++)
                 {
                     if (!Columns[i].Visible) continue;
-                    int nonind = GetNotHideIndexColumnsX(i, true);
-                    if (nonind < 0) continue;
-                    if (point.X >= ColumnsX[nonind]-3-hpos && point.X <= ColumnsX[nonind]-hpos)
+                    int nextEdge = GetNotHideIndexColumnsX(i, true);
+                    if (nextEdge < 0) continue;
+                    if (point.X >= ColumnsX[nextEdge]-3-hpos && point.X <= ColumnsX[nextEdge]-hpos)
                         return i;
                 }
             }
@@ -1230,9 +1230,9 @@ namespace ControlDataGrid
                 for (int i = 0; i < Columns.Count; i++)
                 {
                     if (!Columns[i].Visible) continue;
-                    int nonind = GetNotHideIndexColumnsX(i, true);
+                    int nextEdge = GetNotHideIndexColumnsX(i, true);
 
-                    if (point.X >= ColumnsX[i]+3-hpos && point.X <= ColumnsX[nonind]-3-hpos)
+                    if (point.X >= ColumnsX[i]+3-hpos && point.X <= ColumnsX[nextEdge]-3-hpos)
                         return i;
                 }
             }
@@ -1293,8 +1293,8 @@ namespace ControlDataGrid
             try
             {
                 int y = (cell.RowIndex - (int)vScrollBar.Value) * HeightItem;
-                int nonind = GetNotHideIndexColumnsX(cell.ColumnIndex, true);
-                return new Rectangle(ColumnsX[cell.ColumnIndex]-(int)hScrollBar.Value, y+HeightItem, ColumnsX[nonind] - ColumnsX[cell.ColumnIndex], HeightItem);
+                int nextEdge = GetNotHideIndexColumnsX(cell.ColumnIndex, true);
+                return new Rectangle(ColumnsX[cell.ColumnIndex]-(int)hScrollBar.Value, y+HeightItem, ColumnsX[nextEdge] - ColumnsX[cell.ColumnIndex], HeightItem);
             }
             catch
             {
