@@ -575,7 +575,7 @@ namespace ControlDataGrid
         {
             InitializedSuccess = false;
             if (vScrollBar == null) return;
-            Setting = (!IsDarkTheme) ? (SettingStruct)new SettingStructLight() : new SettingStructDark();
+            Setting = (!IsDarkTheme) ? new SettingStructLight() : new SettingStructDark();
             if (Columns==null)
             {
                 Columns = new DataColumnCollection();
@@ -765,8 +765,7 @@ namespace ControlDataGrid
                 int x, y=0, width;
 
                 SolidBrush brush;
-                Rectangle rectrow, rect = new Rectangle(0, 0, (int)ActualWidth, HeightItem);
-                string text;
+                Rectangle rect = new Rectangle(0, 0, (int)ActualWidth, HeightItem);
                 int hpos = (hScrollBar != null ? (int)hScrollBar.Value : 0);
                 brush = Setting.BrushColumn;
                 graphics.FillRectangle(Setting.BrushColumnBG, rect);
@@ -790,8 +789,7 @@ namespace ControlDataGrid
                     if (!Columns[i].Visible) continue;
                     x = ColumnsX[i];
                     width = CalculateCoord(graphics, Columns[i].Font, Columns[i]);
-                    text = Columns[i].HeaderText;
-                    graphics.DrawString(text, Columns[i].Font, brush, x + width - hpos, y);
+                    graphics.DrawString(Columns[i].HeaderText, Columns[i].Font, brush, x + width - hpos, y);
                     graphics.DrawLine(Setting.PenLine, x-1-hpos, rect.Y, x-1-hpos, rect.Y + rect.Height);
                 }
                 graphics.DrawLine(Setting.PenLineColumn, 0, rect.Y + rect.Height, (int)ActualWidth, rect.Y + rect.Height);
@@ -813,8 +811,7 @@ namespace ControlDataGrid
                     {
                         if (!(j < Rows.Count)) { break; }
                         DataRow row = Rows[j];
-                        rectrow = rect;
-                        DrawRow(graphics, row, rectrow, j);
+                        DrawRow(graphics, row, rect, j);
                         rect.Y += HeightItem;
                         if (rect.Y >= ActualHeight) { break; }
                     }
@@ -964,11 +961,10 @@ namespace ControlDataGrid
             if (intext.Length == 0) return intext;
             string text = "", firstLine;
             int textWidth;
-            firstLine = intext;
-            var lines = firstLine.Split(Environment.NewLine.ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+            var lines = intext.Split(Environment.NewLine.ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
             // Text made only of line breaks falls back to the plain split, whose first element is
             // empty.
-            firstLine = (lines.Length > 0 ? lines[0] : firstLine.Split(Environment.NewLine.ToCharArray())[0]);
+            firstLine = (lines.Length > 0 ? lines[0] : intext.Split(Environment.NewLine.ToCharArray())[0]);
             for (int i = 0; i < firstLine.Length; i++)
             {
                 if (gr == null)
@@ -1058,11 +1054,11 @@ namespace ControlDataGrid
             SizeF headerSize = gr.MeasureString(dataColumn.HeaderText, font);
             if (dataColumn.Alignment == ContentAlignment.MiddleCenter)
             {
-                return (int)(dataColumn.Width / 2 - (int)headerSize.Width / 2);
+                return dataColumn.Width / 2 - (int)headerSize.Width / 2;
             }
             else if (dataColumn.Alignment == ContentAlignment.MiddleRight)
             {
-                return (int)(dataColumn.Width - 6 - (int)headerSize.Width);
+                return dataColumn.Width - 6 - (int)headerSize.Width;
             }
             return 2;
         }
