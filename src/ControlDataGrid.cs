@@ -503,7 +503,7 @@ namespace ControlDataGrid
         /// <filterpriority>1</filterpriority>
         public DataCell this[int icol, int irow] { get { try { return Rows[irow][icol]; } catch { return null; } } }
 
-        #region public propert
+        #region Public Properties
         /// <summary>Gets or sets the zero-based index of the current row.</summary>
         /// <returns>The zero-based index of the current row.</returns>
         /// <filterpriority>1</filterpriority>
@@ -564,7 +564,7 @@ namespace ControlDataGrid
                 return (Rows == null ? 0 : Rows.Count);
             }
         }
-        #endregion #endregion public propert
+        #endregion Public Properties
         #region Methods
 
         /// <summary>
@@ -728,7 +728,7 @@ namespace ControlDataGrid
         protected override void OnRender(System.Windows.Media.DrawingContext drawingContext)
         {
             base.OnRender(drawingContext);
-            if (Setting == null) Extensions.Clear(drawingContext, new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(0xff, 255, 255, 255)), new System.Windows.Size(ActualWidth, ActualHeight));
+            if (Setting == null) Extensions.Clear(drawingContext, System.Windows.Media.Brushes.White, new System.Windows.Size(ActualWidth, ActualHeight));
             else Extensions.Clear(drawingContext, Setting.MediaBrushWhite, new System.Windows.Size(ActualWidth, ActualHeight));
             if (OutImage == null) return;
             System.Windows.Media.ImageSource imgsrc = OutImage.ToImageSource();
@@ -762,7 +762,7 @@ namespace ControlDataGrid
                 // One entry per column plus a trailing entry holding the total width. Entries for
                 // hidden columns stay 0, and GetNotHideIndexColumnsX relies on that.
                 ColumnsX = new int[Columns.Count + 1];
-                int x, y=0, width;
+                int x, y=0, offset;
 
                 SolidBrush brush;
                 Rectangle rect = new Rectangle(0, 0, (int)ActualWidth, HeightItem);
@@ -788,8 +788,8 @@ namespace ControlDataGrid
                 {
                     if (!Columns[i].Visible) continue;
                     x = ColumnsX[i];
-                    width = CalculateCoord(graphics, Columns[i].Font, Columns[i]);
-                    graphics.DrawString(Columns[i].HeaderText, Columns[i].Font, brush, x + width - hpos, y);
+                    offset = CalculateCoord(graphics, Columns[i].Font, Columns[i]);
+                    graphics.DrawString(Columns[i].HeaderText, Columns[i].Font, brush, x + offset - hpos, y);
                     graphics.DrawLine(Setting.PenLine, x-1-hpos, rect.Y, x-1-hpos, rect.Y + rect.Height);
                 }
                 graphics.DrawLine(Setting.PenLineColumn, 0, rect.Y + rect.Height, (int)ActualWidth, rect.Y + rect.Height);
